@@ -187,7 +187,9 @@ namespace CCUREConnectorService
                 Configuration configuration = ConfigurationManager.OpenExeConfiguration(ConfigurationUserLevel.None);
                 ClientSection clientSection = ServiceModelSectionGroup.GetSectionGroup(configuration).Client;
                 clientSection.Endpoints.Clear();
-                ChannelEndpointElement endpoint = new ChannelEndpointElement(new System.ServiceModel.EndpointAddress(uri), CCURE_CONTRACT);
+                ChannelEndpointElement endpoint = new ChannelEndpointElement();
+                endpoint.Address = uri;
+                endpoint.Contract = CCURE_CONTRACT;
                 endpoint.Binding = "netTcpBinding";
                 endpoint.BindingConfiguration = "ServiceBinding";
                 endpoint.Name = ENDPOINT_NAME;
