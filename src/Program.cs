@@ -455,7 +455,7 @@ namespace CCUREConnectorService
                 // Attempt to login again before send
                 if (!CrossfireLogin(ref sErr))
                 {
-                    sErr += "Error in Crossfire Login: " + sErr;
+                    sErr = "Error in Crossfire Login: " + sErr;
                     return ACTIVITY_RESULT.CONNECTION_ERROR;
                 }
             }
@@ -537,7 +537,7 @@ namespace CCUREConnectorService
                 // The same local time is written to all four journal time fields, including the
                 // ones named UTC.
                 DateTime dt = transactionDateTime.ToLocalTime();
-                DateTime.SpecifyKind(dt, DateTimeKind.Unspecified);
+                dt = DateTime.SpecifyKind(dt, DateTimeKind.Unspecified);
                 journal.MessageUTC = dt;
                 journal.MessageDateTime = dt;
                 journal.ServerUTC = dt;
@@ -685,7 +685,7 @@ namespace CCUREConnectorService
                 sErr += modGeneral.GetExceptionText(e, 25);
                 return ACTIVITY_RESULT.OTHER_ERROR;
             }
-            return ACTIVITY_RESULT.SUCCESS;
+            return aRet;
         }
     }
 

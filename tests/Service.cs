@@ -66,7 +66,6 @@ namespace CCUREConnectorService.Tests
 
         public string DataFile => Path.Combine(Dir, "ccure-server.json");
         public JObject Data => JObject.Parse(File.ReadAllText(DataFile));
-        public JToken LastJournal => Data["Journal"].Last;
         public bool HasExited => process.WaitForExit(30000);
 
         /// <summary>The event log's entries, oldest first.</summary>
@@ -91,7 +90,7 @@ namespace CCUREConnectorService.Tests
         {
             var request = new HttpRequestMessage(HttpMethod.Post, $"http://localhost:{Port}/api")
             {
-                Content = new StringContent(JObject.FromObject(scan).ToString(), Encoding.UTF8, "application/json")
+                Content = new StringContent(scan as string ?? JObject.FromObject(scan).ToString(), Encoding.UTF8, "application/json")
             };
             request.Headers.Add("xpe_ccure", header);
             HttpResponseMessage response = client.SendAsync(request).Result;
