@@ -56,8 +56,6 @@ namespace CCUREConnectorService.Tests
             };
             start.EnvironmentVariables["MONO_EVENTLOG_TYPE"] = "local:" + Path.Combine(Dir, "log");
             process = Process.Start(start);
-            process.OutputDataReceived += (s, e) => { };
-            process.ErrorDataReceived += (s, e) => { };
             process.BeginOutputReadLine();
             process.BeginErrorReadLine();
             for (int i = 0; i < 300 && !process.HasExited && !Log().Contains("listening for scans"); i++)
@@ -66,7 +64,7 @@ namespace CCUREConnectorService.Tests
 
         public string DataFile => Path.Combine(Dir, "ccure-server.json");
         public JObject Data => JObject.Parse(File.ReadAllText(DataFile));
-        public bool HasExited => process.WaitForExit(30000);
+        public bool WaitForExit() => process.WaitForExit(30000);
 
         /// <summary>The event log's entries, oldest first.</summary>
         public string Log()
@@ -101,7 +99,7 @@ namespace CCUREConnectorService.Tests
         public void Stop()
         {
             Process.Start("kill", "-TERM " + process.Id).WaitForExit();
-            Assert.True(HasExited);
+            Assert.True(WaitForExit());
         }
 
         public void Dispose()

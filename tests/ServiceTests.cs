@@ -8,7 +8,7 @@ namespace CCUREConnectorService.Tests
     public class ServiceTests
     {
         [Fact]
-        public void StartsSignsInAnswersHealthCheckAndStops()
+        public void StartsAnswersHealthCheckAndStops()
         {
             using (var service = new Service())
             {
@@ -36,7 +36,7 @@ namespace CCUREConnectorService.Tests
             {
                 using (var service = new Service(new Dictionary<string, string>(), ((IPEndPoint)taken.LocalEndpoint).Port))
                 {
-                    Assert.True(service.HasExited);
+                    Assert.True(service.WaitForExit());
                     string log = service.Log();
                     Assert.Contains("Error in starting CCURE Connector Service: \n\nError in starting CCURE Connector HTTP server: ", log);
                     Assert.Contains("Error in starting service: ", log);
