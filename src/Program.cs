@@ -619,8 +619,9 @@ namespace CCUREConnectorService
 
                         // A userId of -1 is always an unknown card. Otherwise the reason comes
                         // from the notes: they are compared upper-cased, the first matching branch
-                        // wins, and notes starting with "DENY" or "ACCESS DENIED" map to Clearance
-                        // before any other test. Notes matching nothing also map to Clearance.
+                        // wins, and notes starting with "DENY" (other than "DENY ANTIPASSBACK") or
+                        // "ACCESS DENIED" map to Clearance before any other test. Notes matching
+                        // nothing also map to Clearance.
                         if (userId == INVALID_ID)
                         {
                             journal.SetMessageCode("RejectCode", "UnknownCard", 0x00);
@@ -628,7 +629,7 @@ namespace CCUREConnectorService
                         else
                         {
                             string notes = sNotes;
-                            if (notes.ToUpper().StartsWith("DENY") || notes.ToUpper().StartsWith("ACCESS DENIED"))
+                            if ((notes.ToUpper().StartsWith("DENY") && !notes.ToUpper().StartsWith("DENY ANTIPASSBACK")) || notes.ToUpper().StartsWith("ACCESS DENIED"))
                             {
                                 journal.SetMessageCode("RejectCode", "Clearance", 0x00);
                             }

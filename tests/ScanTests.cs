@@ -55,14 +55,14 @@ namespace CCUREConnectorService.Tests
         }
 
         [Theory]
-        [InlineData("Deny antipassback", "Clearance")]
+        [InlineData("Deny antipassback", "AreaLockout")]
         [InlineData("Card expired", "Expired")]
         [InlineData("Badge disabled", "Disabled")]
         [InlineData("Lost card", "Lost")]
         [InlineData("Inactive", "NotActivited")]
         [InlineData("Not active yet", "NotActivited")]
         [InlineData("Not at this time", "NotTime")]
-        [InlineData("Rule: deny antipassback", "AreaLockout")]
+        [InlineData("Deny: not in clearance", "Clearance")]
         [InlineData("Invalid facility code", "FacilityCode")]
         [InlineData("Door held", "Clearance")]
         public void RejectedScanTakesItsRejectCodeFromTheNotes(string notes, string rejectCode)
