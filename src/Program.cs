@@ -402,7 +402,6 @@ namespace CCUREConnectorService
         /// </summary>
         private static object GetCCUREObject(Type ccureObjectType, int id, ref ACTIVITY_RESULT aRet, ref string sErr)
         {
-            SoftwareHouse.CrossFire.Common.Core.ServerResult result = null;
             object ccureObject = null;
             if (id != INVALID_ID)
             {
@@ -420,8 +419,7 @@ namespace CCUREConnectorService
                 }
                 else if (findRet is SoftwareHouse.CrossFire.Common.Core.ServerResult)
                 {
-                    result = (SoftwareHouse.CrossFire.Common.Core.ServerResult)findRet;
-                    aRet = ProcessCCUREServerResult(result, ref sErr);
+                    aRet = ProcessCCUREServerResult((SoftwareHouse.CrossFire.Common.Core.ServerResult)findRet, ref sErr);
                 }
                 else
                 {
@@ -472,7 +470,7 @@ namespace CCUREConnectorService
 
                 // A missing key makes the indexer return null, so ToString or the cast throws. The
                 // catch below turns that into OTHER_ERROR.
-                string sNotes = activityData["notes"].ToString();
+                string notes = activityData["notes"].ToString();
 
                 int doorId = (int)activityData["door_id"];
                 int areaId = (int)activityData["area_id"];
@@ -570,7 +568,6 @@ namespace CCUREConnectorService
                         {
                             door.AdmitStatus = DoorAdmitStatus.OnceReject;
                         }
-                        ServerResult rs = new ServerResult();
                         // AdmitStatus is first reset to Normal on the server, and the once-admit
                         // or once-reject value is written only if that reset succeeds. A failed
                         // reset skips the second write, and the journal is still sent.
@@ -628,7 +625,6 @@ namespace CCUREConnectorService
                         }
                         else
                         {
-                            string notes = sNotes;
                             if ((notes.ToUpper().StartsWith("DENY") && !notes.ToUpper().StartsWith("DENY ANTIPASSBACK")) || notes.ToUpper().StartsWith("ACCESS DENIED"))
                             {
                                 journal.SetMessageCode("RejectCode", "Clearance", 0x00);
